@@ -1,0 +1,10 @@
+namespace TELTATRO.ETL.Core.Configuration;
+
+/// <summary>
+/// App-wide settings; EventLoggerType may be null.
+/// </summary>
+public interface IETLAppConfiguration
+{
+    string StateDatabaseConnectionString { get; set; }
+    string? EventLoggerType { get; set; }
+}

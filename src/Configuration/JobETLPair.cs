@@ -1,0 +1,16 @@
+namespace TELTATRO.ETL.Core.Configuration
+{
+    /// <summary>
+    /// Names, by job name, the extract, clean/prep and load jobs of one ETL flow.
+    /// </summary>
+    public class JobETLPair
+    {
+        public string Name { get; set; }
+        
+        public string ExtractJob { get; set; }
+        
+        public string CleanPrepJob { get; set; }
+        
+        public string LoadJob { get; set; }
+    }
+}
