@@ -3,7 +3,7 @@ namespace TELTATRO.ETL.Core.Configuration;
 /// <summary>
 /// Ties an extract job name and a load job name together, with a Prefix.
 /// </summary>
-public class JobETLPair
+public partial class JobETLPair
 {
     public string Extract { get; set; }
     public string Load { get; set; }

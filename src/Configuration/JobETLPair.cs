@@ -3,7 +3,7 @@ namespace TELTATRO.ETL.Core.Configuration
     /// <summary>
     /// Names, by job name, the extract, clean/prep and load jobs of one ETL flow.
     /// </summary>
-    public class JobETLPair
+    public partial class JobETLPair
     {
         public string Name { get; set; }
         

@@ -5,7 +5,7 @@ namespace TELTATRO.ETL.Core.Configuration
     /// <summary>
     /// This can be a series of steps of jobs or a set of zip files that are then extracted into subfolders with those same names
     /// </summary>
-    public class JobSet
+    public partial class JobSet
     {
         public string Name { get; set; }
 

@@ -68,7 +68,7 @@ namespace TELTATRO.ETL.Core.JobRunners
             }
 
             // The count is the total number of results collected across all steps that ran.
-            jobRunReport.Finish(jobRunResults, count: jobRunResults.Count);
+            jobRunReport.Finish(jobRunResults, numberSuccessfulJobThreads: jobRunResults.Count);
             return (TJobRunReturnValue)jobRunReport;
         }
 
