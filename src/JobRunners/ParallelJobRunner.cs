@@ -106,6 +106,9 @@ namespace TELTATRO.ETL.Core.JobRunners
 
             _errorLogger.AddToSystemLog(jobRunResultToReturn.ToString(), LogMetaData.Create("", correlationID));
 
+            //  Teardown phase, told whether the runs succeeded
+            _individualJob.FinalizeAfterAllRuns(jobRunResultToReturn.WasSuccessful);
+
             return new[] { jobRunResultToReturn };
         }
     }
