@@ -1,6 +1,4 @@
 // Stands in for the maker's package TELTATRO.Common (namespaces TELTATRO.Common.ErrorHandling(.Exceptions)), which no registry serves.
-using TELTATRO.Common.ErrorHandling.Exceptions;
-
 namespace TELTATRO.Common.ErrorHandling
 {
     public static class HttpResponseMessageExtensions

@@ -17,6 +17,4 @@ public class InMemoryEntityRepository<TEntity> : IEntityRepository<TEntity, Guid
         _entities[entity.FriendlyID] = entity;
         return Task.FromResult(entity);
     }
-
-    public TEntity? GetByFriendlyID(string friendlyID) => _entities.TryGetValue(friendlyID, out var entity) ? entity : null;
 }
