@@ -90,7 +90,7 @@ namespace TELTATRO.ETL.Core.JobRunners
                 var jobErrorEvents = allJobResults.SelectMany(x => x.JobErrorEvents).ToList();
                 jobRunResultToReturn.StartTime = first.StartTime;
                 // Only the first 10 errors are kept, but the message below counts all of them.
-                jobRunResultToReturn.JobErrorEvents.AddRange(jobErrorEvents.Take(MaxErrorsToReport));
+                foreach (var jobErrorEvent in jobErrorEvents.Take(MaxErrorsToReport)) jobRunResultToReturn.JobEvents.Add(jobErrorEvent);
                 jobRunResultToReturn.PercentComplete = 100;
                 jobRunResultToReturn.TimeElapsedAtFinish = last.FinishTime - first.StartTime;
                 // false sorts before true, so this is false if any run failed.

@@ -76,6 +76,7 @@ public class JobRunnerTests
         Assert.Equal(expectedSuccess, report.WasSuccessful);
         Assert.Equal(nameof(ParallelTestJob), reduced.JobName);
         Assert.Equal(expectedRecords, Assert.Single(reduced.RecordCountReports).OutRowCount);
+        Assert.Equal(!expectedSuccess, reduced.JobErrorEvents.Any(x => x.Message == "value fail failed"));
         Assert.Equal(new[] { expectedSuccess }, ParallelTestJob.Finalized[jobSpecificationForRunning.InstanceID]);
         Assert.Equal(expectedSuccess, _log.ToString().Contains("first try fails Context: API=throw-once"));
     }
