@@ -94,7 +94,11 @@ try
 
     Console.WriteLine($"Report: {report}");
     foreach (var jobRunResult in report.JobRunResults ?? [])
+    {
         Console.WriteLine($"  Result: {jobRunResult} [{string.Join("; ", jobRunResult.RecordCountReports)}]");
+        foreach (var jobErrorEvent in jobRunResult.JobErrorEvents)
+            Console.WriteLine($"    Error: {jobErrorEvent.Message}");
+    }
     foreach (var jobRunState in jobRunStateRepository.Entities)
         Console.WriteLine($"Run state {jobRunState.FriendlyID}: {jobRunState.RunState}");
 
