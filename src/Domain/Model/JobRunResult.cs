@@ -96,7 +96,7 @@ namespace TELTATRO.ETL.Core.Domain.Model
                 JobEvents.Add(new JobErrorEvent(System.Guid.NewGuid(), DateTime.Now, JobName, errorMessage, fileName));
             }
 
-            ComputeWasSuccessful();
+            WasSuccessful &= ComputeWasSuccessful();
         }
 
         public void AddRowLevelErrorEvent(string errorMessage, int rowNumber = -1, string fileName = null)
@@ -106,7 +106,7 @@ namespace TELTATRO.ETL.Core.Domain.Model
                 JobEvents.Add(new RowLevelErrorEvent(System.Guid.NewGuid(), DateTime.Now, JobName, errorMessage, rowNumber, fileName));
             }
 
-            ComputeWasSuccessful();
+            WasSuccessful &= ComputeWasSuccessful();
         }
 
         public void AddRecordCountReport(RecordCountReport recordCountReport)
