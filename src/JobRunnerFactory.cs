@@ -42,26 +42,26 @@ public class JobRunnerFactory<TJobRunReturnValue, TIJob> : IJobRunnerFactory<TJo
         Guid correlationID,
         string serviceBusMessageID)
     {
-        // These runners are built as <JobRunReport, IJob>. The as-cast gives null unless
-        // TJobRunReturnValue and TIJob are exactly those types.
-        if (typeof(TIJob) == typeof(IJob) || typeof(TIJob) == typeof(IParallelJob))
+        // These runners return a JobRunReport; any other return type falls through to the throw
+        // below.
+        if ((typeof(TIJob) == typeof(IJob) || typeof(TIJob) == typeof(IParallelJob)) && typeof(TJobRunReturnValue) == typeof(JobRunReport))
         {
             var jobFactory = _jobFactory;
             // Precedence is single job spec, then ETL pair, then job set. A name found in several
             // sections runs as the earliest match.
             if (_etlConfiguration.JobSpecification.ContainsKey(jobSpecificationForRunning.JobName))
-                return new SingleJobRunner<JobRunReport, IJob>(_etlConfiguration, _errorLogger, jobFactory, _jobRunStateRepository, jobSpecificationForRunning, correlationID, serviceBusMessageID) as JobRunnerBase<TJobRunReturnValue, TIJob>;
+                return new SingleJobRunner<JobRunReport, TIJob>(_etlConfiguration, _errorLogger, jobFactory, _jobRunStateRepository, jobSpecificationForRunning, correlationID, serviceBusMessageID) as JobRunnerBase<TJobRunReturnValue, TIJob>;
 
             // A null pair or set list counts as no match.
             var isETLPair = _etlConfiguration.JobETLPairs?.FirstOrDefault(j => j.Name == jobSpecificationForRunning.JobName) != null;
             if (isETLPair)
-                return new ETLPairJobRunner<JobRunReport, IJob>(_etlConfiguration, _errorLogger, jobFactory, _jobRunStateRepository, jobSpecificationForRunning, correlationID, serviceBusMessageID) as JobRunnerBase<TJobRunReturnValue, TIJob>;
+                return new ETLPairJobRunner<JobRunReport, TIJob>(_etlConfiguration, _errorLogger, jobFactory, _jobRunStateRepository, jobSpecificationForRunning, correlationID, serviceBusMessageID) as JobRunnerBase<TJobRunReturnValue, TIJob>;
 
             var isJobSet = _etlConfiguration.JobSets?.FirstOrDefault(j => j.Name == jobSpecificationForRunning.JobName) != null;
             if (isJobSet)
-                return new JobSetRunner<JobRunReport, IJob>(_etlConfiguration, _crudConfiguration, _errorLogger, jobFactory, _jobRunStateRepository, jobSpecificationForRunning, correlationID, serviceBusMessageID, _context) as JobRunnerBase<TJobRunReturnValue, TIJob>;
+                return new JobSetRunner<JobRunReport, TIJob>(_etlConfiguration, _crudConfiguration, _errorLogger, jobFactory, _jobRunStateRepository, jobSpecificationForRunning, correlationID, serviceBusMessageID, _context) as JobRunnerBase<TJobRunReturnValue, TIJob>;
         } 
-        else if (typeof(TIJob) == typeof(IJobEventSourced))
+        else if (typeof(TIJob) == typeof(IJobEventSourced) && typeof(TJobRunReturnValue) == typeof(IEnumerable<DomainEvent>))
         {
             var jobFactory = _jobFactory;
             if (_etlConfiguration.JobSpecification.ContainsKey(jobSpecificationForRunning.JobName))

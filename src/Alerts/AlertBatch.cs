@@ -25,11 +25,12 @@ public class AlertBatch
 
     public string? PrepareContentFor(AlertRecipient forAlertRecipient)
     {
-        // Null means nothing to send: either no alerts at all, or every alert text is blank.
+        // Null means nothing to send: either no alerts at all, or no alert for this recipient has
+        // text.
         if (Alerts.Count == 0)
             return null;
 
-        if (Alerts.All(x => string.IsNullOrWhiteSpace(x.Key.AlertText)))
+        if (Alerts.All(x => string.IsNullOrWhiteSpace(x.Key.AlertText) || !x.Key.AlertRecipient.HasFlag(forAlertRecipient)))
             return null;
 
         var errorMessageBodyBuilder = new StringBuilder(

@@ -25,13 +25,15 @@ namespace TELTATRO.ETL.Core.Converters
             var jObject = JObject.Load(reader);
 
             JobRunReport jobRunReport = null;
+            JobSpecification jobSpecification = null;
+            Guid correlationID = default, jobInstanceID = default;
+            string serviceBusMessageID = null;
             var sb = new StringBuilder();
             // Tracks the field being read so the outer catch can name where parsing stopped.
             var propNameBeingProcessed = "NONE";
             try
             {
                 propNameBeingProcessed = "JobSpecification";
-                JobSpecification jobSpecification = null;
                 // The inner try lets a bad JobSpecification be noted while the rest of the report
                 // is still read.
                 try
@@ -46,19 +48,19 @@ namespace TELTATRO.ETL.Core.Converters
                 propNameBeingProcessed = "CorrelationID";
                 // A missing or invalid ID leaves Guid.Empty and adds an error line, and the read
                 // continues.
-                if (!Guid.TryParse(jObject.GetSafeValue("CorrelationID")?.Value<string>(), out var correlationID))
+                if (!Guid.TryParse(jObject.GetSafeValue("CorrelationID")?.Value<string>(), out correlationID))
                 {
                     sb.AppendLine("ERROR deserializing 'CorrelationID'");
                 }
 
                 propNameBeingProcessed = "JobInstanceID";
-                if (!Guid.TryParse(jObject.GetSafeValue("JobInstanceID")?.Value<string>(), out var jobInstanceID))
+                if (!Guid.TryParse(jObject.GetSafeValue("JobInstanceID")?.Value<string>(), out jobInstanceID))
                 {
                     sb.AppendLine("ERROR deserializing 'JobInstanceID'");
                 }
 
                 propNameBeingProcessed = "ServiceBusMessageID";
-                var serviceBusMessageID = jObject.GetSafeValue("ServiceBusMessageID")?.Value<string>();
+                serviceBusMessageID = jObject.GetSafeValue("ServiceBusMessageID")?.Value<string>();
 
                 propNameBeingProcessed = "StartTime";
                 // A missing StartTime becomes DateTime.MinValue.
@@ -115,7 +117,9 @@ namespace TELTATRO.ETL.Core.Converters
 
             if (sb.Length > 0)
             {
-                // Collected errors replace any ErrorMessage that was read from the JSON.
+                // Collected errors replace any ErrorMessage that was read from the JSON. A field
+                // that failed before the report was built leaves a report of the fields read so far.
+                jobRunReport ??= new JobRunReport(jobSpecification, correlationID, jobInstanceID, serviceBusMessageID, errorMessage: null);
                 jobRunReport.ErrorMessage = "ERROR in JobRunReportJsonConverter!" + Environment.NewLine + sb.ToString();
             }
 

@@ -12,7 +12,7 @@ namespace TELTATRO.ETL.Core.JobRunners
     /// </summary>
     public class ETLPairJobRunner<TJobRunReturnValue, TIJob> : JobRunnerBase<TJobRunReturnValue, TIJob>
         where TJobRunReturnValue : JobRunReport
-        where TIJob : IJob
+        where TIJob : IJobBase
     {
         public ETLPairJobRunner(
             IETLConfiguration etlConfiguration,
@@ -55,15 +55,14 @@ namespace TELTATRO.ETL.Core.JobRunners
             ErrorLogger.AddToSystemLog($"Run Pair: {JobSpecificationForRunning.JobName}({JobSpecificationForRunning.Args?.FirstOrDefault()})",
                                        LogMetaData.Create(JobSpecificationForRunning.TenantCode));
 
-            // Only when both extract and load are set is the extract's output file passed to the
-            // load.
-            if (!string.IsNullOrEmpty(etlJob.ExtractJob) && !string.IsNullOrEmpty(etlJob.LoadJob))
+            // When an extract is set, it runs first and its output file is passed to the load, if
+            // any.
+            if (!string.IsNullOrEmpty(etlJob.ExtractJob))
             {
                 await RunJobWithIntermediateOutputFile(etlJob, jobRunResults);
             }
             else
             {
-                // Also taken when load is missing. Then only the clean/prep step, if any, runs.
                 await RunCleanLoadJob(etlJob, jobRunResults);
             }
 

@@ -11,7 +11,7 @@ namespace TELTATRO.ETL.Core.JobRunners
     /// Runs every job named in a configured job set, one after another, and merges all of their
     /// results into a single report.
     /// </summary>
-    public class JobSetRunner<TJobRunReturnValue, TIJob> : JobRunnerBase<TJobRunReturnValue, TIJob> where TJobRunReturnValue : JobRunReport where TIJob : IJob
+    public class JobSetRunner<TJobRunReturnValue, TIJob> : JobRunnerBase<TJobRunReturnValue, TIJob> where TJobRunReturnValue : JobRunReport where TIJob : IJobBase
     {
 
         private readonly ICRUDConfiguration _crudConfiguration;

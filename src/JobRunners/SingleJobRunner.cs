@@ -12,7 +12,7 @@ namespace TELTATRO.ETL.Core.JobRunners
     /// Runs one job, either parallel or single, records its run state before and after, and builds
     /// the report.
     /// </summary>
-    public class SingleJobRunner<TJobRunReturnValue, TIJob> : JobRunnerBase<TJobRunReturnValue, TIJob> where TJobRunReturnValue : JobRunReport where TIJob : IJob
+    public class SingleJobRunner<TJobRunReturnValue, TIJob> : JobRunnerBase<TJobRunReturnValue, TIJob> where TJobRunReturnValue : JobRunReport where TIJob : IJobBase
     {
         public SingleJobRunner(IETLConfiguration etlConfiguration, IErrorLogger errorLogger, JobFactory jobFactory, IEntityRepository<JobRunState, Guid> jobRunStateRepository, JobSpecificationForRunning jobSpecificationForRunning, Guid correlationID, string serviceBusMessageID) : base(etlConfiguration, errorLogger, jobFactory, jobRunStateRepository, jobSpecificationForRunning, correlationID, serviceBusMessageID)
         {
@@ -21,33 +21,37 @@ namespace TELTATRO.ETL.Core.JobRunners
         public override async Task<TJobRunReturnValue> Run()
         {
             var jobRunState = new JobRunState(JobSpecificationForRunning.TenantCode, JobSpecificationForRunning.JobName, RunState.Started);
-            // State is written as Started before the job is built. If creation or the run throws,
-            // it is not set back to NotRunning here.
+            // State is written as Started before the job is built, and set back to NotRunning
+            // even when creation or the run throws.
             await JobRunStateRepository.UpsertMatchedOnFriendlyID(jobRunState);
 
             var report = new JobRunReport(JobSpecificationForRunning, CorrelationID, JobSpecificationForRunning.InstanceID, ServiceBusMessageID);
 
-            var job = this.JobFactory.GetJob(JobSpecificationForRunning);
-
-            ErrorLogger.AddToSystemLog($"Run: {JobSpecificationForRunning.JobName}({JobSpecificationForRunning.Args?.FirstOrDefault()})", LogMetaData.Create(JobSpecificationForRunning.TenantCode));
-
             ICollection<JobRunResult>? jobRunResults = null;
-            // The parallel check comes first, so a job that is both kinds takes the parallel path.
-            if (job is IParallelJob parallelJob)
+            try
             {
-                var jobRunner = new ParallelJobRunner(parallelJob, this.ErrorLogger);
-                // Runs with the default degree of parallelism, which is 2.
-                jobRunResults = jobRunner.Run();
+                var job = this.JobFactory.GetJob(JobSpecificationForRunning);
+
+                ErrorLogger.AddToSystemLog($"Run: {JobSpecificationForRunning.JobName}({JobSpecificationForRunning.Args?.FirstOrDefault()})", LogMetaData.Create(JobSpecificationForRunning.TenantCode));
+
+                // The parallel check comes first, so a job that is both kinds takes the parallel path.
+                if (job is IParallelJob parallelJob)
+                {
+                    var jobRunner = new ParallelJobRunner(parallelJob, this.ErrorLogger);
+                    // Runs with the default degree of parallelism, which is 2.
+                    jobRunResults = jobRunner.Run();
+                }
+                else if (job is IJob singleJob)
+                {
+                    var jobResult = singleJob.Run();
+                    jobRunResults = [jobResult];
+                }
             }
-            else if (job is IJob singleJob)
+            finally
             {
-                var jobResult = singleJob.Run();
-                jobRunResults = [jobResult];
+                jobRunState.RunState = RunState.NotRunning;
+                _ = await JobRunStateRepository.UpsertMatchedOnFriendlyID(jobRunState);
             }
-
-
-            jobRunState.RunState = RunState.NotRunning;
-            _ = await JobRunStateRepository.UpsertMatchedOnFriendlyID(jobRunState);
             // If the job matches neither type, results stay null and the report is unsuccessful.
             report.Finish(jobRunResults, jobRunResults?.Count ?? 0);
             if (!report.WasSuccessful)

@@ -68,6 +68,7 @@ public class AlertTests
 
         var blankBatch = new AlertBatch(TestHost.Spec("Load"));
         blankBatch.AddToAlerts(new TestAlert(" ", AlertRecipient.AnyUserWithEmail));
+        blankBatch.AddToAlerts(new TestAlert("for staff", AlertRecipient.InternalOnly));
         Assert.Null(blankBatch.PrepareContentFor(AlertRecipient.AnyUserWithEmail));
     }
 }

@@ -45,6 +45,7 @@ public class JobRunReportJsonConverterTests
     [InlineData("CorrelationID", "not-a-guid", "ERROR deserializing 'CorrelationID'")]
     [InlineData("TimeElapsedAtFinish", "soon", "ERROR deserializing 'TimeElapsedAtFinish'")]
     [InlineData("PercentComplete", "half", "ERROR deserializing 'PercentComplete'")]
+    [InlineData("StartTime", "someday", "ERROR deserializing 'StartTime'")]
     public void ABadField_IsNamedInErrorMessage(string field, string badValue, string expectedError)
     {
         var json = WrittenReport();
@@ -54,6 +55,7 @@ public class JobRunReportJsonConverterTests
 
         Assert.StartsWith("ERROR in JobRunReportJsonConverter!", report.ErrorMessage);
         Assert.Contains(expectedError, report.ErrorMessage);
+        Assert.Equal((Guid)json["JobInstanceID"]!, report.JobInstanceID);
     }
 
     [Theory]

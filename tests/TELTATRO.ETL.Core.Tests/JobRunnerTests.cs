@@ -57,20 +57,26 @@ public class JobRunnerTests
         etlConfiguration.JobSpecification["NoSuchType"] = new JobSpecification { JobName = "NoSuchType" };
 
         var notConfigured = Assert.Throws<Exception>(() => TestHost.Factory<JobRunReport, IJob>(etlConfiguration, _errorLogger).GetJobRunner(TestHost.Spec("NotConfigured"), Guid.NewGuid(), null));
-        var noJobType = await Assert.ThrowsAsync<ArgumentException>(() => Run(etlConfiguration, TestHost.Spec("NoSuchType")));
+        var jobRunStateRepository = new RecordingRunStateRepository();
+        var noJobType = await Assert.ThrowsAsync<ArgumentException>(() => Run(etlConfiguration, TestHost.Spec("NoSuchType"), jobRunStateRepository));
+        Assert.Throws<Exception>(() => TestHost.Factory<object, IJob>(etlConfiguration, _errorLogger).GetJobRunner(TestHost.Spec(nameof(EchoJob)), Guid.NewGuid(), null));
 
         Assert.Contains("Could not GetJobRunner for job 'NotConfigured'", notConfigured.Message);
         Assert.Contains("Could not find job 'NoSuchType'", noJobType.Message);
+        Assert.Equal(new[] { "T1-NoSuchType:Started", "T1-NoSuchType:NotRunning" }, jobRunStateRepository.Upserts);
     }
 
     [Theory]
-    [InlineData(true, 3, "1", "2", "throw-once")]
-    [InlineData(false, 1, "1", "fail")]
-    public async Task ParallelJob_RunsEachValueReducesTheResultsAndFinalizesWithTheOutcome(bool expectedSuccess, int expectedRecords, params string[] values)
+    [InlineData(true, 3, false, "1", "2", "throw-once")]
+    [InlineData(false, 1, false, "1", "fail")]
+    [InlineData(true, 1, true, "throw-once")]
+    public async Task ParallelJob_RunsEachValueReducesTheResultsAndFinalizesWithTheOutcome(bool expectedSuccess, int expectedRecords, bool throughParallelJobFactory, params string[] values)
     {
         var jobSpecificationForRunning = TestHost.Spec(nameof(ParallelTestJob), values);
 
-        var report = await Run(TestHost.Configure(), jobSpecificationForRunning);
+        var report = throughParallelJobFactory
+            ? await TestHost.Factory<JobRunReport, IParallelJob>(TestHost.Configure(), _errorLogger).GetJobRunner(jobSpecificationForRunning, Guid.NewGuid(), null).Run()
+            : await Run(TestHost.Configure(), jobSpecificationForRunning);
 
         var reduced = Assert.Single(report.JobRunResults);
         Assert.Equal(expectedSuccess, report.WasSuccessful);
@@ -85,14 +91,18 @@ public class JobRunnerTests
     public async Task ETLPair_RunsExtractCleanAndLoadWithTheExtractsOutputFileAppended()
     {
         var pair = new JobETLPair { Name = "Pair", ExtractJob = nameof(EchoJob), CleanPrepJob = "EchoJob|clean", LoadJob = "EchoJob|load" };
+        var extractOnly = new JobETLPair { Name = "ExtractOnly", ExtractJob = "EchoJob|extract" };
         var jobSpecificationForRunning = TestHost.Spec("Pair", "x");
+        var extractOnlySpecificationForRunning = TestHost.Spec("ExtractOnly");
 
         var report = await Run(TestHost.Configure([pair]), jobSpecificationForRunning);
+        var extractOnlyReport = await Run(TestHost.Configure([extractOnly]), extractOnlySpecificationForRunning);
 
         Assert.True(report.WasSuccessful);
         Assert.Equal(3, report.JobRunResults.Count);
         Assert.Equal(3, report.NumberSuccessfulJobThreads);
         Assert.Equal(new[] { "x", "clean", "load|EchoJob:x" }, EchoJob.Runs[jobSpecificationForRunning.InstanceID].Select(x => string.Join("|", x.Args)));
+        Assert.Equal("EchoJob:extract", Assert.Single(extractOnlyReport.JobRunResults).ResultMessage);
     }
 
     [Fact]
