@@ -7,33 +7,32 @@ using Newtonsoft.Json;
 namespace TELTATRO.ETL.Core.Domain.Commands
 {
     /// <summary>
-    /// Command to run one job instance. The @ prefixes only mark verbatim identifiers, so the
-    /// property names stay plain. This matters because FromDictionary reads keys with these exact
+    /// Command to run one job instance. FromDictionary reads keys with these exact property
     /// names.
     /// </summary>
     public class RunSingleJob
     {
-        public Guid @JobInstanceID { get; set; }
+        public Guid JobInstanceID { get; set; }
 
-        public string @JobName { get; set; }
+        public string JobName { get; set; }
 
-        public string @TenantCode { get; set; }
+        public string TenantCode { get; set; }
 
-        public string @DataStoreName { get; set; }
+        public string DataStoreName { get; set; }
 
-        public string @SecondaryDataStoreName { get; set; }
+        public string SecondaryDataStoreName { get; set; }
 
-        public Guid @CorrelationID { get; set; }
+        public Guid CorrelationID { get; set; }
 
-        public bool @DeleteRecordsFirstBeforeInsert { get; set; }
+        public bool DeleteRecordsFirstBeforeInsert { get; set; }
         
-        public string @IterateOnColumnName { get; set; }
+        public string IterateOnColumnName { get; set; }
 
-        public int? @StartOffsetDays { get; set; }
+        public int? StartOffsetDays { get; set; }
 
-        public int? @EndOffsetDays { get; set; }
+        public int? EndOffsetDays { get; set; }
 
-        public string[] @JobArgs { get; set; }
+        public string[] JobArgs { get; set; }
 
         /// <summary>
         /// Each call generates a new JobInstanceID. SecondaryDataStoreName, the delete-first flag
