@@ -60,7 +60,7 @@ public class JobFactory
 
         if (job == null)
         {
-            var jobAssembliesString = string.Join<string>(',', _jobAssemblies.Keys);
+            var jobAssembliesString = string.Join(',', _jobAssemblies.Keys);
             throw new ArgumentException("Could not find job '" + jobSpecificationForRunning.JobName + "'.  searched assemblies: " + jobAssembliesString);
         }
 

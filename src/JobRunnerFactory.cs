@@ -46,26 +46,24 @@ public class JobRunnerFactory<TJobRunReturnValue, TIJob> : IJobRunnerFactory<TJo
         // below.
         if ((typeof(TIJob) == typeof(IJob) || typeof(TIJob) == typeof(IParallelJob)) && typeof(TJobRunReturnValue) == typeof(JobRunReport))
         {
-            var jobFactory = _jobFactory;
             // Precedence is single job spec, then ETL pair, then job set. A name found in several
             // sections runs as the earliest match.
             if (_etlConfiguration.JobSpecification.ContainsKey(jobSpecificationForRunning.JobName))
-                return new SingleJobRunner<JobRunReport, TIJob>(_etlConfiguration, _errorLogger, jobFactory, _jobRunStateRepository, jobSpecificationForRunning, correlationID, serviceBusMessageID) as JobRunnerBase<TJobRunReturnValue, TIJob>;
+                return new SingleJobRunner<JobRunReport, TIJob>(_etlConfiguration, _errorLogger, _jobFactory, _jobRunStateRepository, jobSpecificationForRunning, correlationID, serviceBusMessageID) as JobRunnerBase<TJobRunReturnValue, TIJob>;
 
             // A null pair or set list counts as no match.
             var isETLPair = _etlConfiguration.JobETLPairs?.FirstOrDefault(j => j.Name == jobSpecificationForRunning.JobName) != null;
             if (isETLPair)
-                return new ETLPairJobRunner<JobRunReport, TIJob>(_etlConfiguration, _errorLogger, jobFactory, _jobRunStateRepository, jobSpecificationForRunning, correlationID, serviceBusMessageID) as JobRunnerBase<TJobRunReturnValue, TIJob>;
+                return new ETLPairJobRunner<JobRunReport, TIJob>(_etlConfiguration, _errorLogger, _jobFactory, _jobRunStateRepository, jobSpecificationForRunning, correlationID, serviceBusMessageID) as JobRunnerBase<TJobRunReturnValue, TIJob>;
 
             var isJobSet = _etlConfiguration.JobSets?.FirstOrDefault(j => j.Name == jobSpecificationForRunning.JobName) != null;
             if (isJobSet)
-                return new JobSetRunner<JobRunReport, TIJob>(_etlConfiguration, _crudConfiguration, _errorLogger, jobFactory, _jobRunStateRepository, jobSpecificationForRunning, correlationID, serviceBusMessageID, _context) as JobRunnerBase<TJobRunReturnValue, TIJob>;
+                return new JobSetRunner<JobRunReport, TIJob>(_etlConfiguration, _crudConfiguration, _errorLogger, _jobFactory, _jobRunStateRepository, jobSpecificationForRunning, correlationID, serviceBusMessageID, _context) as JobRunnerBase<TJobRunReturnValue, TIJob>;
         } 
         else if (typeof(TIJob) == typeof(IJobEventSourced) && typeof(TJobRunReturnValue) == typeof(IEnumerable<DomainEvent>))
         {
-            var jobFactory = _jobFactory;
             if (_etlConfiguration.JobSpecification.ContainsKey(jobSpecificationForRunning.JobName))
-                return new SingleJobEventSourcedRunner<IEnumerable<DomainEvent>, IJobEventSourced>(_etlConfiguration, _errorLogger, jobFactory, _jobRunStateRepository, jobSpecificationForRunning, correlationID, serviceBusMessageID) as JobRunnerBase<TJobRunReturnValue, TIJob>;
+                return new SingleJobEventSourcedRunner<IEnumerable<DomainEvent>, IJobEventSourced>(_etlConfiguration, _errorLogger, _jobFactory, _jobRunStateRepository, jobSpecificationForRunning, correlationID, serviceBusMessageID) as JobRunnerBase<TJobRunReturnValue, TIJob>;
         }
         // Reached when no matching section names the job.
         throw new Exception($"Could not GetJobRunner for job '{jobSpecificationForRunning.JobName}'  type of job: {typeof(TIJob).FullName}");

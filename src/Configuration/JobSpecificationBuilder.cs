@@ -37,7 +37,7 @@ public static class JobSpecificationBuilder
         {
             InstanceID = instanceID,
             DataStoreConfiguration1 = new DataStoreConfiguration() { ConnectionString = connectionString1 },
-            DataStoreConfiguration2 = new DataStoreConfiguration() { ConnectionString = connectionString2 }!
+            DataStoreConfiguration2 = new DataStoreConfiguration() { ConnectionString = connectionString2 }
         };
 
     /// <summary>

@@ -16,8 +16,7 @@ namespace TELTATRO.ETL.Core.Converters
     {
         public override void WriteJson(JsonWriter writer, JobRunReport value, JsonSerializer serializer)
         {
-            JToken t = JToken.FromObject(value);
-            t.WriteTo(writer);
+            JToken.FromObject(value).WriteTo(writer);
         }
 
         public override JobRunReport ReadJson(JsonReader reader, Type objectType, JobRunReport existingValue, bool hasExistingValue, JsonSerializer serializer)

@@ -73,7 +73,6 @@ namespace TELTATRO.ETL.Core.JobRunners
 
         private async Task RunCleanLoadJob(JobETLPair etlJob, List<JobRunResult> jobRunResults)
         {
-            var jobFactory = JobFactory;
             if (!string.IsNullOrWhiteSpace(etlJob.CleanPrepJob))
             {
                 // Each step's spec string is parsed and then given the parent's running
@@ -82,7 +81,7 @@ namespace TELTATRO.ETL.Core.JobRunners
                 var cleanJobSpec = JobSpecificationBuilder.FromJobSpecificationString(etlJob.CleanPrepJob);
                 var cleanJobSpecForRunning = JobSpecificationBuilder.AddRunningConfigurationFromParentJobSpecificationForRunning(cleanJobSpec, JobSpecificationForRunning);
                 
-                var cleanJobRunner = new SingleJobRunner<JobRunReport, IJob>(ETLConfiguration, ErrorLogger, jobFactory, JobRunStateRepository, cleanJobSpecForRunning,CorrelationID, ServiceBusMessageID);
+                var cleanJobRunner = new SingleJobRunner<JobRunReport, IJob>(ETLConfiguration, ErrorLogger, JobFactory, JobRunStateRepository, cleanJobSpecForRunning,CorrelationID, ServiceBusMessageID);
 
                 var cleanJobRunReport = await cleanJobRunner.Run();
 
@@ -101,7 +100,7 @@ namespace TELTATRO.ETL.Core.JobRunners
             {
                 var loadJobSpec = JobSpecificationBuilder.FromJobSpecificationString(etlJob.LoadJob);
                 var loadJobSpecForRunning = JobSpecificationBuilder.AddRunningConfigurationFromParentJobSpecificationForRunning(loadJobSpec, JobSpecificationForRunning);
-                var loadJobRunner = new SingleJobRunner<JobRunReport, IJob>(ETLConfiguration, ErrorLogger, jobFactory, JobRunStateRepository, loadJobSpecForRunning, CorrelationID, ServiceBusMessageID);
+                var loadJobRunner = new SingleJobRunner<JobRunReport, IJob>(ETLConfiguration, ErrorLogger, JobFactory, JobRunStateRepository, loadJobSpecForRunning, CorrelationID, ServiceBusMessageID);
 
                 var loadJobRunReport = await loadJobRunner.Run();
 
@@ -118,13 +117,12 @@ namespace TELTATRO.ETL.Core.JobRunners
             JobRunReport extractJobRunReport = null;
 
             string outputFile = null;
-            var jobFactory = JobFactory;
             // Extract
             if (!string.IsNullOrEmpty(etlJob.ExtractJob))
             {
                 var extractJobSpec = JobSpecificationBuilder.FromJobSpecificationString(etlJob.ExtractJob);
                 var extractJobSpecForRunning = JobSpecificationBuilder.AddRunningConfigurationFromParentJobSpecificationForRunning(extractJobSpec, JobSpecificationForRunning);
-                var extractJobRunner = new SingleJobRunner<JobRunReport, IJob>(ETLConfiguration, ErrorLogger, jobFactory, JobRunStateRepository, extractJobSpecForRunning, CorrelationID, ServiceBusMessageID);
+                var extractJobRunner = new SingleJobRunner<JobRunReport, IJob>(ETLConfiguration, ErrorLogger, JobFactory, JobRunStateRepository, extractJobSpecForRunning, CorrelationID, ServiceBusMessageID);
                 
                 extractJobRunReport = await extractJobRunner.Run();
 
@@ -148,7 +146,7 @@ namespace TELTATRO.ETL.Core.JobRunners
                 var cleanJobSpec = JobSpecificationBuilder.FromJobSpecificationString(etlJob.CleanPrepJob);
                 var cleanJobSpecForRunning = JobSpecificationBuilder.AddRunningConfigurationFromParentJobSpecificationForRunning(cleanJobSpec, JobSpecificationForRunning);
                 var cleanJobRunner =
-                    new SingleJobRunner<JobRunReport, IJob>(ETLConfiguration, ErrorLogger, jobFactory, JobRunStateRepository, cleanJobSpecForRunning,
+                    new SingleJobRunner<JobRunReport, IJob>(ETLConfiguration, ErrorLogger, JobFactory, JobRunStateRepository, cleanJobSpecForRunning,
                         CorrelationID, ServiceBusMessageID);
                 var cleanJobRunReport = await cleanJobRunner.Run();
 
@@ -166,7 +164,7 @@ namespace TELTATRO.ETL.Core.JobRunners
                 // "LoadCustomers" with output "x.csv" becomes "LoadCustomers|x.csv".
                 var loadJobSpec = JobSpecificationBuilder.FromJobSpecificationString($"{etlJob.LoadJob}|{outputFile}");
                 var loadJobSpecForRunning = JobSpecificationBuilder.AddRunningConfigurationFromParentJobSpecificationForRunning(loadJobSpec, JobSpecificationForRunning);
-                var loadJobRunner = new SingleJobRunner<JobRunReport, IJob>(ETLConfiguration, ErrorLogger, jobFactory, JobRunStateRepository, loadJobSpecForRunning, CorrelationID, ServiceBusMessageID);
+                var loadJobRunner = new SingleJobRunner<JobRunReport, IJob>(ETLConfiguration, ErrorLogger, JobFactory, JobRunStateRepository, loadJobSpecForRunning, CorrelationID, ServiceBusMessageID);
                 var loadJobRunReport = await loadJobRunner.Run();
 
                 if (loadJobRunReport == null || !loadJobRunReport.WasSuccessful)

@@ -47,7 +47,7 @@ namespace TELTATRO.ETL.Core.JobRunners
 
             // Each child is awaited before the next starts. An exception from a child ends the
             // whole set and is not caught here.
-            foreach (string jobItem in jobSet.Jobs!)
+            foreach (string jobItem in jobSet.Jobs)
             {
                 var childJobSpecificationForRunning = JobSpecificationBuilder.FromJobSpecificationString(jobItem)
                     .AddRunningConfigurationFromParentJobSpecificationForRunning(JobSpecificationForRunning)

@@ -101,7 +101,7 @@ namespace TELTATRO.ETL.Core.JobRunners
             {
                 // Having no values counts as success with zero records.
                 jobRunResultToReturn.PercentComplete = 100;
-                jobRunResultToReturn.Finish(true, $"Job '{jobRunResultToReturn.JobName}' ran with {0} errors on {0} total records", new RecordCountReport(0));
+                jobRunResultToReturn.Finish(true, $"Job '{jobRunResultToReturn.JobName}' ran with 0 errors on 0 total records", new RecordCountReport(0));
             }
 
             _errorLogger.AddToSystemLog(jobRunResultToReturn.ToString(), LogMetaData.Create("", correlationID));

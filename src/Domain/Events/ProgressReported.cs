@@ -26,7 +26,7 @@ namespace TELTATRO.ETL.Core.Domain.Events
             {
                 if (ProjectedTotalRecordCount != 0)
                 {
-                    return 100.0 * (double)ProcessedRecordCount / (double)ProjectedTotalRecordCount;
+                    return 100.0 * ProcessedRecordCount / ProjectedTotalRecordCount;
                 }
 
                 return 0.0;
