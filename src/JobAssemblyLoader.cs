@@ -6,7 +6,7 @@ namespace TELTATRO.ETL.Core;
 public class JobAssemblyLoader
 {
     /// <summary>
-    /// Either returns the assembly or throws. The shown code never returns null.
+    /// Either returns the assembly or throws; it never returns null.
     /// </summary>
     public Assembly? GetAssembly(string basePathToSearch, string assemblyFileName)
     {

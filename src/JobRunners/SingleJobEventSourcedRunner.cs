@@ -13,7 +13,7 @@ namespace TELTATRO.ETL.Core.JobRunners
     /// </summary>
     public class SingleJobEventSourcedRunner<TJobRunReturnValue, TIJob> : JobRunnerBase<TJobRunReturnValue, TIJob> where TJobRunReturnValue : IEnumerable<CQRS.Core.Base.DomainEvent> where TIJob : IJobEventSourced
     {
-        public SingleJobEventSourcedRunner(IETLConfiguration etlConfiguration, IErrorLogger errorLogger, JobFactory jobEventSourcedFactory, IEntityRepository<JobRunState, Guid> jobRunStateRepository, JobSpecificationForRunning jobSpecificationForRunning, Guid correlationID, string serviceBusMessageID) : base(etlConfiguration, errorLogger, jobEventSourcedFactory, jobRunStateRepository, jobSpecificationForRunning, correlationID, serviceBusMessageID)
+        public SingleJobEventSourcedRunner(IETLConfiguration etlConfiguration, IErrorLogger errorLogger, JobFactory jobFactory, IEntityRepository<JobRunState, Guid> jobRunStateRepository, JobSpecificationForRunning jobSpecificationForRunning, Guid correlationID, string serviceBusMessageID) : base(etlConfiguration, errorLogger, jobFactory, jobRunStateRepository, jobSpecificationForRunning, correlationID, serviceBusMessageID)
         {
         }
 

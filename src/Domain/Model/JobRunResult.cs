@@ -79,11 +79,11 @@ namespace TELTATRO.ETL.Core.Domain.Model
             }
         }
 
-        public void AddJobAlert(AlertType jobAlertEvent)
+        public void AddJobAlert(AlertType alertType)
         {
             if (JobEvents.Count < MaxAllowedJobEvents)
             {
-                JobEvents.Add(new JobAlertEvent(System.Guid.NewGuid(), DateTime.Now, JobName, jobAlertEvent));
+                JobEvents.Add(new JobAlertEvent(System.Guid.NewGuid(), DateTime.Now, JobName, alertType));
             }
         }
 
