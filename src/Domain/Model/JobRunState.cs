@@ -21,11 +21,11 @@ namespace TELTATRO.ETL.Core.Domain.Model
         
         #endregion PUBLIC PROPERTIES
 
-        #region COSMOS DB NONSENSE -- INSPECTED
+        #region COSMOS DB NONSENSE
         
         protected override Func<string> FriendlyIDFunc => () => GetFriendlyID(TenantCode, JobName);
 
-        #endregion COSMOS DB NONSENSE -- INSPECTED
+        #endregion COSMOS DB NONSENSE
         
         public JobRunState()
         {
